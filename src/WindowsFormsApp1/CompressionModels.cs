@@ -2,6 +2,18 @@ using System;
 
 namespace WindowsFormsApp1
 {
+    internal enum InputKind
+    {
+        Folder,
+        SingleFile
+    }
+
+    internal enum OutputImageFormat
+    {
+        KeepOriginal,
+        Webp
+    }
+
     /// <summary>
     /// Settings shared by every job in one run.
     /// </summary>

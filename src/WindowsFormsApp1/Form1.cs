@@ -445,7 +445,7 @@ namespace WindowsFormsApp1
                 return;
             }
 
-            _inputKind = InputKind.File;
+            _inputKind = InputKind.SingleFile;
             _inputPath = dialog.FileName;
             if (_txtInputPath != null)
             {
@@ -477,7 +477,7 @@ namespace WindowsFormsApp1
             // that exist as neither leave _inputKind and the output path unchanged until Leave.
             if (File.Exists(_inputPath))
             {
-                _inputKind = InputKind.File;
+                _inputKind = InputKind.SingleFile;
                 _outputPath = GetDefaultOutputDirectory(_inputPath, _inputKind, IsOverwriteOutputMode());
                 if (_txtOutputPath != null)
                 {
@@ -511,7 +511,7 @@ namespace WindowsFormsApp1
 
             if (File.Exists(text))
             {
-                _inputKind = InputKind.File;
+                _inputKind = InputKind.SingleFile;
             }
             else if (Directory.Exists(text))
             {
@@ -527,7 +527,7 @@ namespace WindowsFormsApp1
                     || ext.Equals(".jpg", StringComparison.OrdinalIgnoreCase)
                     || ext.Equals(".jpeg", StringComparison.OrdinalIgnoreCase))
                 {
-                    _inputKind = InputKind.File;
+                    _inputKind = InputKind.SingleFile;
                 }
                 else
                 {
@@ -604,7 +604,7 @@ namespace WindowsFormsApp1
 
             if (overwriteOriginal)
             {
-                if (inputKind == InputKind.File)
+                if (inputKind == InputKind.SingleFile)
                 {
                     return Path.GetDirectoryName(inputPath) ?? string.Empty;
                 }
@@ -614,7 +614,7 @@ namespace WindowsFormsApp1
                 return inputPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             }
 
-            if (inputKind == InputKind.File)
+            if (inputKind == InputKind.SingleFile)
             {
                 var parent = Path.GetDirectoryName(inputPath);
                 if (string.IsNullOrWhiteSpace(parent))
@@ -765,8 +765,8 @@ namespace WindowsFormsApp1
             {
                 CompressionRate = _trkCompressionRate != null ? _trkCompressionRate.Value : 80,
                 OutputFormat = _cmbOutputFormat != null && _cmbOutputFormat.SelectedIndex == 1
-                    ? OutputImageFormat.WebP
-                    : OutputImageFormat.Original,
+                    ? OutputImageFormat.Webp
+                    : OutputImageFormat.KeepOriginal,
                 ResizeTargetWidth = ParseResizeWidth(),
                 ResizeTargetHeight = ParseResizeHeight(),
                 ResizeThresholdBytes = 0,
@@ -784,7 +784,7 @@ namespace WindowsFormsApp1
                 return false;
             }
 
-            if (_inputKind == InputKind.File && !File.Exists(_inputPath))
+            if (_inputKind == InputKind.SingleFile && !File.Exists(_inputPath))
             {
                 MessageBox.Show(this, "输入文件不存在。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return false;
@@ -886,7 +886,7 @@ namespace WindowsFormsApp1
                 return;
             }
 
-            if (_inputKind == InputKind.File && File.Exists(_inputPath))
+            if (_inputKind == InputKind.SingleFile && File.Exists(_inputPath))
             {
                 var fileInfo = new FileInfo(_inputPath);
                 _selectedInputTotalBytes = fileInfo.Length;

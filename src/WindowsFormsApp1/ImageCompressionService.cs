@@ -393,10 +393,10 @@ namespace WindowsFormsApp1
         {
             if (options.OutputFormat == OutputImageFormat.Webp)
             {
-                image.Format = MagickFormat.Webp;
+                image.Format = MagickFormat.WebP;
                 image.Quality = (uint)MapLossyQuality(compressionRate);
                 // Method 6 is the slowest and most thorough WebP encoding effort.
-                image.Settings.SetDefine(MagickFormat.Webp, "method", "6");
+                image.Settings.SetDefine(MagickFormat.WebP, "method", "6");
                 image.Write(targetPath);
                 return;
             }
