@@ -738,6 +738,9 @@ namespace WindowsFormsApp1
                 });
 
                 var summary = await _compressionService.CompressAsync(jobs, options, progress, _cancellationTokenSource.Token);
+                // The last report is still queued behind this await; yielding lets it add its row
+                // and status first, so the summary is not overwritten.
+                await System.Threading.Tasks.Task.Yield();
 
                 ShowSummary(summary);
             }

@@ -1,0 +1,65 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using WindowsFormsApp1;
+using Xunit;
+
+namespace ImgForgeApp.Tests
+{
+    /// <summary>
+    /// Drives the real window under a display; the modal dialogs are checked by hand.
+    /// </summary>
+    public class Form1Tests
+    {
+        [Fact]
+        public void RunListsOneRowPerFileAndEndsWithSummary()
+        {
+            var input = TestImages.NewFolder();
+            TestImages.Write(Path.Combine(input, "a.png"), 600, 400);
+            TestImages.Write(Path.Combine(input, "b.jpg"), 600, 400);
+            using var form = OpenForm();
+
+            Run(form, input);
+
+            Assert.Equal(2, Field<ListView>(form, "_lvLog").Items.Count);
+            Assert.StartsWith("完成：总数 2，成功 2，失败 0", Field<Label>(form, "_lblStatus").Text);
+        }
+
+        private static Form1 OpenForm()
+        {
+            // Application.Run installs this context in the program; Progress<T> and the awaits in
+            // Form1 post back to the window through it.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var form = new Form1();
+            form.Show();
+            return form;
+        }
+
+        private static void Run(Form1 form, string input)
+        {
+            Field<TextBox>(form, "_txtInputPath").Text = input;
+            Field<Button>(form, "_btnStart").PerformClick();
+            var watch = Stopwatch.StartNew();
+            while (Field<bool>(form, "_isRunning") && watch.Elapsed < TimeSpan.FromMinutes(2))
+            {
+                Application.DoEvents();
+            }
+
+            // Whatever the run left queued for the window runs too, as it would in the program.
+            var settle = Stopwatch.StartNew();
+            while (settle.ElapsedMilliseconds < 500)
+            {
+                Application.DoEvents();
+            }
+        }
+
+        private static T Field<T>(Form1 form, string name)
+        {
+            return (T)typeof(Form1).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
+        }
+    }
+}
