@@ -29,6 +29,53 @@ namespace ImgForgeApp.Tests
             Assert.StartsWith("完成：总数 2，成功 2，失败 0", Field<Label>(form, "_lblStatus").Text);
         }
 
+        [Fact]
+        public void ChosenInputSetsDefaultOutputFolder()
+        {
+            var input = TestImages.NewFolder();
+            var file = Path.Combine(input, "a.png");
+            File.WriteAllText(file, string.Empty);
+            Directory.CreateDirectory(Path.Combine(input, "sub"));
+            File.WriteAllText(Path.Combine(input, "sub", "b.jpg"), string.Empty);
+            using var form = OpenForm();
+            var inputBox = Field<TextBox>(form, "_txtInputPath");
+            var outputBox = Field<TextBox>(form, "_txtOutputPath");
+
+            inputBox.Text = input;
+            Assert.Equal(input + "_new", outputBox.Text);
+            Assert.StartsWith("已选择目录：图片 2 个", Field<Label>(form, "_lblStatus").Text);
+
+            inputBox.Text = file;
+            Assert.Equal(input + "_new", outputBox.Text);
+
+            inputBox.Text = input;
+            Field<RadioButton>(form, "_rbOverwrite").Checked = true;
+            Assert.Equal(input, outputBox.Text);
+        }
+
+        [Fact]
+        public void ColumnClickSortsRowsByStoredResultAndReversesOnSecondClick()
+        {
+            var input = TestImages.NewFolder();
+            TestImages.Write(Path.Combine(input, "a.png"), 600, 400);
+            TestImages.Write(Path.Combine(input, "b.png"), 300, 400);
+            TestImages.Write(Path.Combine(input, "c.jpg"), 500, 400);
+            using var form = OpenForm();
+            Run(form, input);
+            var list = Field<ListView>(form, "_lvLog");
+            var clickColumn = typeof(ListView).GetMethod("OnColumnClick", BindingFlags.Instance | BindingFlags.NonPublic)!;
+            long[] Column(Func<CompressionItemResult, long> value) =>
+                list.Items.Cast<ListViewItem>().Select(item => value((CompressionItemResult)item.Tag)).ToArray();
+
+            Assert.Equal(Column(r => r.BytesBefore).OrderByDescending(v => v), Column(r => r.BytesBefore));
+
+            clickColumn.Invoke(list, new object[] { new ColumnClickEventArgs(2) });
+            Assert.Equal(Column(r => r.BytesBefore).OrderBy(v => v), Column(r => r.BytesBefore));
+
+            clickColumn.Invoke(list, new object[] { new ColumnClickEventArgs(3) });
+            Assert.Equal(Column(r => r.BytesAfter).OrderByDescending(v => v), Column(r => r.BytesAfter));
+        }
+
         private static Form1 OpenForm()
         {
             // Application.Run installs this context in the program; Progress<T> and the awaits in
