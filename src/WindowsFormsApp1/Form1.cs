@@ -810,8 +810,17 @@ namespace WindowsFormsApp1
                 if (!Directory.Exists(_outputPath))
                 {
                     // Validation has a side effect: in new-folder mode a missing output folder is
-                    // created here, before any job runs.
-                    Directory.CreateDirectory(_outputPath);
+                    // created here, before any job runs. This runs before the try in
+                    // StartCompressionAsync, so a folder that cannot be created is reported here.
+                    try
+                    {
+                        Directory.CreateDirectory(_outputPath);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show(this, ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return false;
+                    }
                 }
             }
 

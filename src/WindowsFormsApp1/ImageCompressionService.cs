@@ -68,11 +68,18 @@ namespace WindowsFormsApp1
             CompressionOptions options)
         {
             var jobs = new List<CompressionJob>();
+            var webpTargets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var sourcePath in sourceFiles.ToList())
             {
                 var targetPath = options.OverwriteOriginal
                     ? BuildOverwritePath(sourcePath, options)
                     : BuildMirrorPath(sourcePath, inputKind, inputPath, options.OutputRoot, options.OutputFormat);
+                // a.png and a.jpg both map to a.webp; a later one keeps its source extension in
+                // the name (a.jpg.webp), so one output does not replace the other.
+                if (options.OutputFormat == OutputImageFormat.Webp && !webpTargets.Add(targetPath))
+                {
+                    targetPath = Path.ChangeExtension(targetPath, Path.GetExtension(sourcePath) + ".webp");
+                }
 
                 jobs.Add(new CompressionJob
                 {
@@ -200,7 +207,9 @@ namespace WindowsFormsApp1
                 var info = new MagickImageInfo(job.SourcePath);
                 var skippedTargetPath = GetSkipTargetPath(job, options, overwriteTarget);
 
-                if (!overwriteTarget)
+                // In WebP mirror mode with the output root set to the input folder, the skip
+                // target is the source itself, which needs no copy.
+                if (!overwriteTarget && !string.Equals(skippedTargetPath, job.SourcePath, StringComparison.OrdinalIgnoreCase))
                 {
                     var skippedDirectory = Path.GetDirectoryName(skippedTargetPath);
                     if (!string.IsNullOrWhiteSpace(skippedDirectory))
@@ -433,7 +442,7 @@ namespace WindowsFormsApp1
 
         /// <summary>
         /// A skipped file is copied without re-encoding, so in WebP mirror mode it keeps its source
-        /// extension.
+        /// file name, also when BuildJobs renamed its target to a.jpg.webp.
         /// </summary>
         private static string GetSkipTargetPath(CompressionJob job, CompressionOptions options, bool overwriteTarget)
         {
@@ -444,8 +453,7 @@ namespace WindowsFormsApp1
 
             if (options.OutputFormat == OutputImageFormat.Webp)
             {
-                var sourceExtension = Path.GetExtension(job.SourcePath);
-                return Path.ChangeExtension(job.TargetPath, sourceExtension);
+                return Path.Combine(Path.GetDirectoryName(job.TargetPath) ?? string.Empty, Path.GetFileName(job.SourcePath));
             }
 
             return job.TargetPath;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -11,7 +12,8 @@ using Xunit;
 namespace ImgForgeApp.Tests
 {
     /// <summary>
-    /// Drives the real window under a display; the modal dialogs are checked by hand.
+    /// Drives the real window under a display. Pickers, prompts and the preview are checked by
+    /// hand; one test closes the error box it expects.
     /// </summary>
     public class Form1Tests
     {
@@ -76,6 +78,29 @@ namespace ImgForgeApp.Tests
             Assert.Equal(Column(r => r.BytesAfter).OrderByDescending(v => v), Column(r => r.BytesAfter));
         }
 
+        [Fact]
+        public void OutputFolderThatCannotBeCreatedIsReportedAndNothingRuns()
+        {
+            var input = TestImages.NewFolder();
+            var file = TestImages.Write(Path.Combine(input, "a.png"), 600, 400);
+            using var form = OpenForm();
+            var captions = new List<string>();
+            using var closer = new System.Windows.Forms.Timer { Interval = 100, Enabled = true };
+            closer.Tick += (_, __) =>
+            {
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(open => open != form).ToList())
+                {
+                    captions.Add(dialog.Text);
+                    dialog.Close();
+                }
+            };
+
+            Run(form, input, output: Path.Combine(file, "out"));
+
+            Assert.Equal(new[] { "错误" }, captions);
+            Assert.Empty(Field<ListView>(form, "_lvLog").Items);
+        }
+
         private static Form1 OpenForm()
         {
             // Application.Run installs this context in the program; Progress<T> and the awaits in
@@ -86,9 +111,14 @@ namespace ImgForgeApp.Tests
             return form;
         }
 
-        private static void Run(Form1 form, string input)
+        private static void Run(Form1 form, string input, string? output = null)
         {
             Field<TextBox>(form, "_txtInputPath").Text = input;
+            if (output != null)
+            {
+                Field<TextBox>(form, "_txtOutputPath").Text = output;
+            }
+
             Field<Button>(form, "_btnStart").PerformClick();
             var watch = Stopwatch.StartNew();
             while (Field<bool>(form, "_isRunning") && watch.Elapsed < TimeSpan.FromMinutes(2))

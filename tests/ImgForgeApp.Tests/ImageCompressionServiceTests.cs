@@ -91,15 +91,18 @@ namespace ImgForgeApp.Tests
         }
 
         [Fact]
-        public async Task OverwriteWithWebpWritesBesideAndDeletesSource()
+        public async Task OverwriteWithWebpWritesBesideAndDeletesSourceKeepingSameNamedImagesApart()
         {
             var input = TestImages.NewFolder();
             TestImages.Write(Path.Combine(input, "a.png"), 600, 400);
+            TestImages.Write(Path.Combine(input, "a.jpg"), 600, 400);
 
             await CompressAsync(input, InputKind.Folder, new CompressionOptions { OverwriteOriginal = true, OutputFormat = OutputImageFormat.Webp, OutputRoot = input });
 
-            Assert.Equal(new[] { Path.Combine(input, "a.webp") }, Directory.GetFiles(input));
-            Assert.Equal(MagickFormat.WebP, new MagickImageInfo(Path.Combine(input, "a.webp")).Format);
+            var outputs = Directory.GetFiles(input);
+            Assert.Equal(2, outputs.Length);
+            Assert.Contains(Path.Combine(input, "a.webp"), outputs);
+            Assert.All(outputs, path => Assert.Equal(MagickFormat.WebP, new MagickImageInfo(path).Format));
         }
 
         [Fact]
