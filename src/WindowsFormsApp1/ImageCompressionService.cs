@@ -189,7 +189,7 @@ namespace WindowsFormsApp1
 
             // The source extension decides between JPEG and PNG encoding when the output is not
             // WebP.
-            var targetExtension = Path.GetExtension(job.SourcePath) ?? string.Empty;
+            var sourceExtension = Path.GetExtension(job.SourcePath) ?? string.Empty;
             var tempTargetPath = job.TargetPath + ".tmp";
             // Overwriting also applies when a mirror target resolves to the source itself.
             var overwriteTarget = options.OverwriteOriginal || string.Equals(job.SourcePath, job.TargetPath, StringComparison.OrdinalIgnoreCase);
@@ -254,7 +254,7 @@ namespace WindowsFormsApp1
 
                     // Removes profiles and metadata before encoding.
                     image.Strip();
-                    WriteCompressed(image, targetExtension, compressionOutputPath, options, effectiveRate);
+                    WriteCompressed(image, sourceExtension, compressionOutputPath, options, effectiveRate);
                 }
 
 
