@@ -31,7 +31,7 @@ namespace WindowsFormsApp1
         /// 80 on a 2 MB file becomes 70.
         /// </summary>
         private const long LargeImageThresholdBytes = 1024L * 1024L;
-        private const int LargeImageRateBoost = 10;
+        private const int LargeImageRateReduction = 10;
 
         /// <summary>
         /// Returns an empty list for a blank path, a missing file or folder, or an unsupported
@@ -197,7 +197,7 @@ namespace WindowsFormsApp1
             // stays intact until encoding has finished and the sizes have been compared.
             var compressionOutputPath = overwriteTarget ? tempTargetPath : job.TargetPath;
             var effectiveRate = beforeSize > LargeImageThresholdBytes
-                ? Math.Max(1, options.CompressionRate - LargeImageRateBoost)
+                ? Math.Max(1, options.CompressionRate - LargeImageRateReduction)
                 : options.CompressionRate;
 
             // Skip branch: this is outside the try, so its exceptions reach CompressAsync.
