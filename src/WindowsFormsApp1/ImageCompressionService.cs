@@ -207,9 +207,9 @@ namespace WindowsFormsApp1
                 var info = new MagickImageInfo(job.SourcePath);
                 var skippedTargetPath = GetSkipTargetPath(job, options, overwriteTarget);
 
-                // In WebP mirror mode with the output root set to the input folder, the skip
-                // target is the source itself, which needs no copy.
-                if (!overwriteTarget && !string.Equals(skippedTargetPath, job.SourcePath, StringComparison.OrdinalIgnoreCase))
+                // A skip target that is the source itself needs no copy: when overwriting, or in
+                // WebP mirror mode with the output root set to the input folder.
+                if (!string.Equals(skippedTargetPath, job.SourcePath, StringComparison.OrdinalIgnoreCase))
                 {
                     var skippedDirectory = Path.GetDirectoryName(skippedTargetPath);
                     if (!string.IsNullOrWhiteSpace(skippedDirectory))
